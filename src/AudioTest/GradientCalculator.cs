@@ -1,0 +1,57 @@
+using System.Linq;
+using System.Windows.Media;
+
+namespace AudioTest
+{
+    internal class GradientCalculator
+    {
+        private Color[] _colors;
+
+        public GradientCalculator()
+        {
+        }
+
+        public GradientCalculator(params Color[] colors)
+        {
+            this._colors = colors;
+        }
+
+        public Color[] Colors
+        {
+            get { return _colors ?? (_colors = new Color[0]); }
+            set
+            {
+                _colors = value;
+            }
+        }
+
+        /// <summary>
+        /// perc is expected in 0–1. With fewer than two colours this returns the first colour, or
+        /// the default Color when there are none.
+        /// </summary>
+        public Color GetColor(float perc)
+        {
+            if (_colors.Length > 1)
+            {
+                // With 3 colours and perc 0.75: index = ToInt32(1.0) = 1, blend = (0.75 % 0.5) × 2
+                // = 0.5, giving the midpoint of colours 1 and 2.
+                var index = System.Convert.ToInt32((_colors.Length - 1) * perc - 0.5f);
+                var posibility = (perc % (1f / (_colors.Length - 1))) * (_colors.Length - 1);
+                // This clamp keeps index + 1 inside the array.
+                if (index + 1 >= Colors.Length)
+                {
+                    index = Colors.Length - 2;
+                }
+                byte[] values =
+                {
+                    (byte) (_colors[index + 1].R*posibility + _colors[index].R*(1 - posibility)),
+                    (byte) (_colors[index + 1].G*posibility + _colors[index].G*(1 - posibility)),
+                    (byte) (_colors[index + 1].B*posibility + _colors[index].B*(1 - posibility))
+                };
+                // Alpha is always 255.
+                return Color.FromArgb(255, values[0], values[1], values[2]);
+            }
+            return Colors.FirstOrDefault();
+        }
+    }
+}
