@@ -25,7 +25,7 @@ namespace TorviLor.Http
         public RequestHandler(HttpServer server)
         {
             _server = server;
-            _server.RootPath = "web-ui/";
+            _server.DocumentRootPath = "web-ui/";
             _server.OnGet += OnGet;
             _deviceWatcherService = AppCtx.Get<DeviceWatcherService>();
         }

@@ -1,4 +1,4 @@
-using Bhaptics.Tac;
+using Bhaptics.Tact;
 
 namespace TorviLor.Support
 {

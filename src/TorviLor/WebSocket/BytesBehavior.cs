@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Bhaptics.Tac;
+using Bhaptics.Tact;
 using TorviLor.Bluetooth;
 using TorviLor.Support;
 using TorviLor.Utils;

@@ -9,7 +9,6 @@ using TorviLor.Bluetooth;
 using TorviLor.Properties;
 using TorviLor.Utils;
 using TorviLor.ViewModel;
-using TorviLor.Windows.Control;
 using TorviLor.WebSocket;
 using log4net;
 using Brushes = System.Windows.Media.Brushes;
