@@ -29,6 +29,7 @@ namespace TorviLor.Views
 
             // Setting these selections in the constructor can fire the SelectionChanged handlers
             // before DataContext is assigned.
+            CapturingDevice.ItemsSource = AppCtx.Get<AudioDeviceWatcher>().Devices;
             CapturingDevice.SelectedItem = AppCtx.Get<AudioDeviceWatcher>().SelectedDevice;
         }
 

@@ -31,8 +31,10 @@ namespace TorviLor.Windows
             Loaded += async (sender, args) =>
             {
                 var updateService = AppCtx.Get<UpdateService>();
+                VersionText.Text = updateService.CurrentVersion.Version;
                 if (await updateService.IsUpdateNeeded())
                 {
+                    UpdateButton.Visibility = Visibility.Visible;
                     // When an update is pending, the fourth tab (index 3) is shown instead of the
                     // remembered one.
                     SelectionTab.SelectedIndex = 3;
@@ -71,6 +73,17 @@ namespace TorviLor.Windows
         private void CloseClicked(object sender, RoutedEventArgs e)
         {
             Close();
+        }
+
+        private async void UpdateClicked(object sender, RoutedEventArgs e)
+        {
+            // Once only: a second click would start a second download.
+            UpdateButton.IsEnabled = false;
+            var info = await AppCtx.Get<UpdateService>().GetUpdateInfo(false);
+            if (info != null)
+            {
+                new WindowUpdateConfirm(info).Show();
+            }
         }
 
         private void Selector_OnSelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -184,6 +184,10 @@ namespace TorviLor.Windows
             if (updateNeeded)
             {
                 _logger.Error("Something to download");
+                if (AppCtx.Get<ConfigHelper>().GetBoolean(Constants.CONFIG_TAG, Constants.KeyIsAutoUpdate, true))
+                {
+                    new WindowUpdateConfirm(info).Show();
+                }
             }
 
             GaUtilities.TrackEvent("Start");
