@@ -61,10 +61,10 @@ namespace TorviLor.WebSocket
             _logger.Debug($"Timer_Elapsed {ID}");
             var connectedDevices = 0;
             // Counts over a snapshot, so the loop does not walk the live device collection.
-            var devices = _deviceWatcherService.TactosyDevices.ToArray();
+            var devices = _deviceWatcherService.GetDevices();
             foreach (var tactosyDevice in devices)
             {
-                if (tactosyDevice.Connected)
+                if (tactosyDevice.Connected == ConnectStatus.Connected)
                 {
                     connectedDevices ++;
                 }
