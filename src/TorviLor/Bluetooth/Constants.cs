@@ -27,5 +27,7 @@ namespace TorviLor.Bluetooth
         public const string KEY_SELECTED_TAB_INDEX = "SelectedTabIndex";
         public const string KeyIsMinimizeToTray = "IsMinimizeToTray";
         public const string KeyIsAutoUpdate = "IsAutoUpdate";
+        public const string KeyUpdateServerUrl = "UpdateServerUrl";
+        public const string DefaultUpdateServerUrl = "http://127.0.0.1:15890/";
     }
 }
