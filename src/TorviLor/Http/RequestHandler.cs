@@ -8,6 +8,7 @@ using TorviLor.Bluetooth;
 using TorviLor.Utils;
 using log4net;
 using Newtonsoft.Json;
+using WebSocketSharp;
 using WebSocketSharp.Net;
 using WebSocketSharp.Server;
 
