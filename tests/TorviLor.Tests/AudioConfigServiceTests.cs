@@ -1,0 +1,68 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using AudioTest;
+using AudioTest.DynamicConfig;
+using AudioTest.Model;
+using AudioTest.Utils;
+using Newtonsoft.Json;
+using TorviLor.Audio;
+using TorviLor.Utils;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+using Xunit;
+
+namespace TorviLor.Tests
+{
+    public class AudioConfigServiceTests
+    {
+        [Fact]
+        public void PresetIsSentOnOpenAndAPostedConfigIsEchoedAndApplied()
+        {
+            var player = AppCtx.Get<AudioToHapticPlayer>();
+            var saved = player.Configs.Config;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            var server = new HttpServer(IPAddress.Loopback, port);
+            server.AddWebSocketService<ConfigMessageHandler>("/v2/audio_to_haptic");
+            server.Start();
+            var received = new BlockingCollection<string>();
+            var client = new WebSocket("ws://127.0.0.1:" + port + "/v2/audio_to_haptic");
+            client.OnMessage += (s, e) => received.Add(e.Data);
+            try
+            {
+                client.Connect();
+                Assert.Equal(saved.Name, Next(received).Name);
+
+                client.Send(Message(MessageType.Status, @"{""name"": ""Status"", ""settings"": []}"));
+                client.Send(Message(MessageType.Config, @"{""name"": ""Posted"", ""settings"": []}"));
+
+                // Messages are handled in order: the first answer is the echo, so Status got none.
+                Assert.Equal("Posted", Next(received).Name);
+                Assert.True(SpinWait.SpinUntil(() => player.Configs.Config.Name == "Posted", 5000));
+            }
+            finally
+            {
+                client.Close();
+                server.Stop();
+                player.Configs.Config = saved;
+            }
+        }
+
+        private static string Message(MessageType type, string message)
+        {
+            return JsonConvert.SerializeObject(new MessageFormat { MessageType = type, Message = message }, JsonSupport.SerializerSettings);
+        }
+
+        private static Config Next(BlockingCollection<string> received)
+        {
+            Assert.True(received.TryTake(out var data, 5000));
+            var message = FileUtils.LoadMessage(data);
+            Assert.Equal(MessageType.Config, message.MessageType);
+            return FileUtils.LoadConfigs(message.Message);
+        }
+    }
+}
