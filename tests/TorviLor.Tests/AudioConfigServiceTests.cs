@@ -9,7 +9,6 @@ using AudioTest.Utils;
 using Newtonsoft.Json;
 using TorviLor.Audio;
 using TorviLor.Utils;
-using WebSocketSharp;
 using WebSocketSharp.Server;
 using Xunit;
 
@@ -30,7 +29,7 @@ namespace TorviLor.Tests
             server.AddWebSocketService<ConfigMessageHandler>("/v2/audio_to_haptic");
             server.Start();
             var received = new BlockingCollection<string>();
-            var client = new WebSocket("ws://127.0.0.1:" + port + "/v2/audio_to_haptic");
+            var client = new WebSocketSharp.WebSocket("ws://127.0.0.1:" + port + "/v2/audio_to_haptic");
             client.OnMessage += (s, e) => received.Add(e.Data);
             try
             {
