@@ -72,7 +72,7 @@ namespace TorviLor.Tests
             });
         }
 
-        [Fact(Skip = "HapticFeedbackBehavior pushes with SendAsync, which websocket-sharp runs through Delegate.BeginInvoke: PlatformNotSupportedException on .NET; passes once that send is mended")]
+        [Fact]
         public void PlayedValuesArePushedBackToTheClient()
         {
             Play(70);

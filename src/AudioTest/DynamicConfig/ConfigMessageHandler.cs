@@ -49,7 +49,7 @@ namespace AudioTest.DynamicConfig
             var message = new Model.MessageFormat { MessageType = Model.MessageType.Config, Message = configString };
             var messageString = JsonConvert.SerializeObject(message, JsonSupport.SerializerSettings);
 
-            this.SendAsync(messageString, b => { });
+            Send(messageString);
         }
         static readonly ILog Logger = LogManager.GetLogger(typeof(ConfigMessageHandler));
     }
