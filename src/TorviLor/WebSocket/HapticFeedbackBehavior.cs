@@ -124,7 +124,7 @@ namespace TorviLor.WebSocket
                 {"Values", JsonConvert.SerializeObject(ints)}
             });
             
-            SendAsync(s, b => { _logger.Debug("SendAsync(" + ID + ")"); });
+            System.Threading.Tasks.Task.Run(() => { Send(s); _logger.Debug("Send(" + ID + ")"); });
         }
     }
 }

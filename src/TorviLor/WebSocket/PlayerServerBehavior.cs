@@ -325,10 +325,11 @@ namespace TorviLor.WebSocket
                 return;
             }
             
-            SendAsync(s, b =>
+            System.Threading.Tasks.Task.Run(() =>
             {
-                // prevSentMsg is updated only once the send completes; if a send never completes,
+                // prevSentMsg is updated only once the send completes; if a send fails,
                 // _isSending stays true and all later pushes are skipped until close.
+                Send(s);
                 prevSentMsg = s;
                 _isSending = false;
             });
