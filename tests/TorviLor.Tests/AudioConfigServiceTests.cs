@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using AudioTest;
 using AudioTest.DynamicConfig;
@@ -21,31 +19,22 @@ namespace TorviLor.Tests
         {
             var player = AppCtx.Get<AudioToHapticPlayer>();
             var saved = player.Configs.Config;
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-            var server = new HttpServer(IPAddress.Loopback, port);
-            server.AddWebSocketService<ConfigMessageHandler>("/v2/audio_to_haptic");
-            server.Start();
-            var received = new BlockingCollection<string>();
-            var client = new WebSocketSharp.WebSocket("ws://127.0.0.1:" + port + "/v2/audio_to_haptic");
-            client.OnMessage += (s, e) => received.Add(e.Data);
+            var server = Loopback.StartServer(httpServer => httpServer.AddWebSocketService<ConfigMessageHandler>("/v2/audio_to_haptic"));
+            var client = new Loopback.Client(server, "/v2/audio_to_haptic");
             try
             {
-                client.Connect();
-                Assert.Equal(saved.Name, Next(received).Name);
+                Assert.Equal(saved.Name, Next(client.Received).Name);
 
                 client.Send(Message(MessageType.Status, @"{""name"": ""Status"", ""settings"": []}"));
                 client.Send(Message(MessageType.Config, @"{""name"": ""Posted"", ""settings"": []}"));
 
                 // Messages are handled in order: the first answer is the echo, so Status got none.
-                Assert.Equal("Posted", Next(received).Name);
+                Assert.Equal("Posted", Next(client.Received).Name);
                 Assert.True(SpinWait.SpinUntil(() => player.Configs.Config.Name == "Posted", 5000));
             }
             finally
             {
-                client.Close();
+                client.Dispose();
                 server.Stop();
                 player.Configs.Config = saved;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TorviLor.Bluetooth;
@@ -22,14 +21,9 @@ namespace TorviLor.Tests
 
         public DeviceApiTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-            _server = new HttpServer(IPAddress.Loopback, port);
-            new RequestHandler(_server);
-            _server.Start();
-            _client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(5) };
+            // RequestHandler joins the server as StudioReceiver.StartServer does.
+            _server = Loopback.StartServer(server => new RequestHandler(server));
+            _client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_server.Port}"), Timeout = TimeSpan.FromSeconds(5) };
         }
 
         public void Dispose()

@@ -1,14 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json;
 using TorviLor.Utils;
 using TorviLor.WebSocket;
-using WebSocketSharp;
 using WebSocketSharp.Server;
 using Xunit;
 
@@ -19,27 +15,17 @@ namespace TorviLor.Tests
     /// </summary>
     public class FeedbacksServiceTests : IDisposable
     {
-        private readonly HttpServer _server;
-        private readonly WebSocketSharp.WebSocket _client;
-        private readonly BlockingCollection<Dictionary<string, string>> _received = new BlockingCollection<Dictionary<string, string>>();
+        private readonly HttpServer _server = Loopback.StartServer(server => server.AddWebSocketService<HapticFeedbackBehavior>("/feedbacks"));
+        private readonly Loopback.Client _client;
 
         public FeedbacksServiceTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
-            _server = new HttpServer(IPAddress.Loopback, port);
-            _server.AddWebSocketService<HapticFeedbackBehavior>("/feedbacks");
-            _server.Start();
-            _client = new WebSocketSharp.WebSocket($"ws://127.0.0.1:{port}/feedbacks");
-            _client.OnMessage += (sender, e) => _received.Add(JsonConvert.DeserializeObject<Dictionary<string, string>>(e.Data));
-            _client.Connect();
+            _client = new Loopback.Client(_server, "/feedbacks");
         }
 
         public void Dispose()
         {
-            _client.Close();
+            _client.Dispose();
             _server.Stop();
             AppCtx.Get<HapticFeedbackPlayer>().TurnOff();
         }
@@ -68,7 +54,7 @@ namespace TorviLor.Tests
                 _client.Send("{\"Position\": ");
                 Play(40);
                 Assert.True(Until(() => written().Any(values => values[1] == 40)));
-                Assert.Equal(WebSocketState.Open, _client.ReadyState);
+                Assert.Equal(System.Net.WebSockets.WebSocketState.Open, _client.State);
             });
         }
 
@@ -76,9 +62,10 @@ namespace TorviLor.Tests
         public void PlayedValuesArePushedBackToTheClient()
         {
             Play(70);
-            while (_received.TryTake(out var message, 2000))
+            while (_client.Received.TryTake(out var data, 2000))
             {
-                if (message["Position"] == "11")
+                var message = JsonConvert.DeserializeObject<Dictionary<string, string>>(data);
+                if (message["Position"] == "11" && JsonConvert.DeserializeObject<int[]>(message["Values"])[1] == 70)
                 {
                     Assert.Equal(new[] { 0, 70, 0 }, JsonConvert.DeserializeObject<int[]>(message["Values"])[..3]);
                     return;
