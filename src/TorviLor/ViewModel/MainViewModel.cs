@@ -35,12 +35,10 @@ namespace TorviLor.ViewModel
         public void ViewLoad()
         {
             var deviceWatcherService = AppCtx.Get<DeviceWatcherService>();
+            // DevicesChanged comes with every change of a device, its connection and position too.
             deviceWatcherService.DevicesChanged += device => Refresh();
             deviceWatcherService.DeviceAdded += device => Refresh();
             deviceWatcherService.DeviceRemoved += device => Refresh();
-            deviceWatcherService.DeviceConnected += device => Refresh();
-            deviceWatcherService.DeviceDisconnected += device => Refresh();
-            deviceWatcherService.DevicePositionChanged += device => Refresh();
             AppCtx.Get<StudioReceiver>().ClientConnectionChanged += Refresh;
             AppCtx.Get<AudioToHapticPlayer>().OnEnableChange += Refresh;
             AppCtx.Get<MainViewSettingService>().Changed += Refresh;
