@@ -17,12 +17,12 @@ namespace TorviLor.ViewModel
         public RelayCommand CapturingDeviceChangeCommand { get; }
 
         public double Volume => _player.Volume;
-        public bool IsEnable => _player.IsEnable;
+        public int ConfigIndex => _player.ConfigIndex;
 
         public AudioToHapticViewModel()
         {
             _player = AppCtx.Get<AudioToHapticPlayer>();
-            // Passes the player's changes on, so every view shows the same volume.
+            // Passes the player's changes on, so every view shows the same volume and preset.
             _player.PropertyChanged += (sender, args) => RaisePropertyChanged(args.PropertyName);
 
             VolumeChangeCommand = new RelayCommand(volume => _player.Volume = (float) volume);

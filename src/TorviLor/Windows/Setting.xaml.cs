@@ -34,7 +34,13 @@ namespace TorviLor.Windows
                 VersionText.Text = updateService.CurrentVersion.Version;
                 if (await updateService.IsUpdateNeeded())
                 {
-                    UpdateButton.Visibility = Visibility.Visible;
+                    // While automatic update is on, WindowMain has opened the one download window
+                    // already; closing it turns automatic update off and brings the button here.
+                    var config = AppCtx.Get<ConfigHelper>();
+                    if (!config.GetBoolean(Constants.CONFIG_TAG, Constants.KeyIsAutoUpdate, true))
+                    {
+                        UpdateButton.Visibility = Visibility.Visible;
+                    }
                     // When an update is pending, the fourth tab (index 3) is shown instead of the
                     // remembered one.
                     SelectionTab.SelectedIndex = 3;
