@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TorviLor.Bluetooth;
@@ -38,15 +39,6 @@ namespace TorviLor.Tests
 
         private TactosyDevice Device(string name) => _devices.Single(device => device.Name == name);
 
-        private static async Task WaitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 50 && !condition(); i++)
-            {
-                await Task.Delay(100);
-            }
-            Assert.True(condition());
-        }
-
         [Fact]
         public async Task DevicesArePairedRememberedAndUnpaired()
         {
@@ -58,7 +50,7 @@ namespace TorviLor.Tests
             var arm = Device("Tactosy_0002");
             await Get("/v1/api/pair?id=" + vest.Id);
             await Get("/v1/api/pair?id=" + arm.Id);
-            await WaitFor(() => vest.Connected == ConnectStatus.Connected && arm.Connected == ConnectStatus.Connected);
+            Assert.True(SpinWait.SpinUntil(() => vest.Connected == ConnectStatus.Connected && arm.Connected == ConnectStatus.Connected, 5000));
             Assert.Equal("Vest", new ConfigHelper().GetString(Constants.DEVICE_TAG, vest.Id.ToString()));
             Assert.Equal("Tactot_0001", new ConfigHelper().GetString(Constants.DEVICE_NAME_TAG, vest.Id.ToString()));
             Assert.Equal(new[] { "Tactot_0001", "Tactosy_0002" }, JArray.Parse(await Text("/v1/api/devices/paired")).Select(d => (string) d["Name"]));
@@ -66,17 +58,17 @@ namespace TorviLor.Tests
             // the next start connects the remembered devices
             using (var next = new DeviceWatcherService())
             {
-                await WaitFor(() => next.ConnectedCount == 2);
+                Assert.True(SpinWait.SpinUntil(() => next.ConnectedCount == 2, 5000));
                 Assert.Equal(new[] { Bhaptics.Tact.PositionType.Vest, Bhaptics.Tact.PositionType.ForearmL }, next.ConnectedPositions.OrderBy(p => p));
             }
 
             await Get("/v1/api/unpair?id=" + vest.Id);
-            await WaitFor(() => !vest.Paired && vest.Connected == ConnectStatus.Disconnected);
+            Assert.True(SpinWait.SpinUntil(() => !vest.Paired && vest.Connected == ConnectStatus.Disconnected, 5000));
             Assert.Null(new ConfigHelper().GetString(Constants.DEVICE_TAG, vest.Id.ToString()));
             Assert.True(arm.Paired);
 
             await Get("/v1/api/unpairAll");
-            await WaitFor(() => _devices.All(device => !device.Paired && device.Connected == ConnectStatus.Disconnected));
+            Assert.True(SpinWait.SpinUntil(() => _devices.All(device => !device.Paired && device.Connected == ConnectStatus.Disconnected), 5000));
             Assert.Null(new ConfigHelper().GetString(Constants.DEVICE_TAG, arm.Id.ToString()));
         }
 

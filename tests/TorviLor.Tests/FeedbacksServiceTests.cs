@@ -35,25 +35,16 @@ namespace TorviLor.Tests
             _client.Send("{\"Position\": \"ForearmL\", \"DotPoints\": [{\"Index\": 1, \"Intensity\": " + intensity + "}], \"DurationMillis\": 1000}");
         }
 
-        private static bool Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 40 && !condition(); i++)
-            {
-                Thread.Sleep(50);
-            }
-            return condition();
-        }
-
         [Fact]
         public void FrameMessagesReachTheDeviceAndABadOneKeepsTheSession()
         {
             HapticFeedbackPlayerTests.WithDevice("Tactosy_0002", written =>
             {
                 Play(70);
-                Assert.True(Until(() => written().Any(values => values.Length == 20 && values[1] == 70)));
+                Assert.True(SpinWait.SpinUntil(() => written().Any(values => values.Length == 20 && values[1] == 70), 2000));
                 _client.Send("{\"Position\": ");
                 Play(40);
-                Assert.True(Until(() => written().Any(values => values[1] == 40)));
+                Assert.True(SpinWait.SpinUntil(() => written().Any(values => values[1] == 40), 2000));
                 Assert.Equal(System.Net.WebSockets.WebSocketState.Open, _client.State);
             });
         }

@@ -17,13 +17,18 @@ namespace TorviLor.Tests
     /// </summary>
     internal static class Loopback
     {
-        public static HttpServer StartServer(Action<HttpServer> setUp)
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint) listener.LocalEndpoint).Port;
             listener.Stop();
-            var server = new HttpServer(IPAddress.Loopback, port);
+            return port;
+        }
+
+        public static HttpServer StartServer(Action<HttpServer> setUp)
+        {
+            var server = new HttpServer(IPAddress.Loopback, FreePort());
             setUp(server);
             server.Start();
             return server;

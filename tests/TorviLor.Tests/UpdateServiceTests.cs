@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using TorviLor.Bluetooth;
@@ -36,7 +35,7 @@ namespace TorviLor.Tests
             }
 
             _savedUrl = _config.GetString(Constants.CONFIG_TAG, Constants.KeyUpdateServerUrl);
-            var url = $"http://127.0.0.1:{FreePort()}/";
+            var url = $"http://127.0.0.1:{Loopback.FreePort()}/";
             _listener.Prefixes.Add(url);
             _listener.Start();
             _config.SetString(Constants.CONFIG_TAG, Constants.KeyUpdateServerUrl, url);
@@ -67,15 +66,6 @@ namespace TorviLor.Tests
                 }
                 context.Response.Close();
             }
-        }
-
-        private static int FreePort()
-        {
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            var port = ((IPEndPoint) socket.LocalEndpoint).Port;
-            socket.Stop();
-            return port;
         }
 
         public void Dispose()
@@ -132,7 +122,7 @@ namespace TorviLor.Tests
         [Fact]
         public async Task AnUnreachableServerGivesNoInfoAndNoUpdate()
         {
-            _config.SetString(Constants.CONFIG_TAG, Constants.KeyUpdateServerUrl, $"http://127.0.0.1:{FreePort()}/");
+            _config.SetString(Constants.CONFIG_TAG, Constants.KeyUpdateServerUrl, $"http://127.0.0.1:{Loopback.FreePort()}/");
 
             Assert.Null(await _service.GetUpdateInfo(true));
             Assert.False(await _service.IsUpdateNeeded());
