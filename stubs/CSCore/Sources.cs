@@ -35,6 +35,16 @@ namespace CSCore
         internal int BlockAlign => Channels * BitsPerSample / 8;
 
         /// <summary>
+        /// The same format as NAudio gives it.
+        /// </summary>
+        internal NAudio.Wave.WaveFormat ToNAudio()
+        {
+            return IsFloat
+                ? NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, Channels)
+                : new NAudio.Wave.WaveFormat(SampleRate, BitsPerSample, Channels);
+        }
+
+        /// <summary>
         /// Takes over an NAudio format; an extensible format is read as the plain one it wraps.
         /// </summary>
         internal static WaveFormat From(NAudio.Wave.WaveFormat format)

@@ -5,19 +5,23 @@ using CSCore.SoundIn;
 namespace CSCore.Streams
 {
     /// <summary>
-    /// Buffers the bytes a capture delivers (up to one second; what does not fit is dropped) and
-    /// hands them out by Read. The capture must be initialized first.
+    /// Buffers the bytes a capture delivers (up to one second; what does not fit is dropped) in
+    /// NAudio's BufferedWaveProvider and hands them out by Read. The capture must be initialized
+    /// first.
     /// </summary>
     public class SoundInSource : IWaveSource
     {
-        private readonly byte[] _buffer;
-        private int _count;
+        private readonly NAudio.Wave.BufferedWaveProvider _buffer;
 
         public SoundInSource(WasapiCapture soundIn)
         {
             WaveFormat = soundIn.WaveFormat;
-            _buffer = new byte[WaveFormat.BytesPerSecond];
-            soundIn.DataAvailable += OnDataAvailable;
+            _buffer = new NAudio.Wave.BufferedWaveProvider(WaveFormat.ToNAudio(), TimeSpan.FromSeconds(1))
+            {
+                DiscardOnBufferOverflow = true,
+                ReadFully = false
+            };
+            soundIn.DataAvailable += (sender, e) => _buffer.AddSamples(e.Data, e.Offset, e.ByteCount);
         }
 
         public WaveFormat WaveFormat { get; }
@@ -26,33 +30,15 @@ namespace CSCore.Streams
         /// When true, Read pads with silence to the count asked for; when false it returns only
         /// the buffered bytes (0 when empty).
         /// </summary>
-        public bool FillWithZeros { get; set; }
+        public bool FillWithZeros
+        {
+            get => _buffer.ReadFully;
+            set => _buffer.ReadFully = value;
+        }
 
         public int Read(byte[] buffer, int offset, int count)
         {
-            count -= count % WaveFormat.BlockAlign;
-            lock (_buffer)
-            {
-                int read = Math.Min(count, _count);
-                Buffer.BlockCopy(_buffer, 0, buffer, offset, read);
-                Buffer.BlockCopy(_buffer, read, _buffer, 0, _count - read);
-                _count -= read;
-                if (!FillWithZeros)
-                    return read;
-                Array.Clear(buffer, offset + read, count - read);
-                return count;
-            }
-        }
-
-        private void OnDataAvailable(object sender, DataAvailableEventArgs e)
-        {
-            lock (_buffer)
-            {
-                int length = Math.Min(e.ByteCount, _buffer.Length - _count);
-                length -= length % WaveFormat.BlockAlign;
-                Buffer.BlockCopy(e.Data, e.Offset, _buffer, _count, length);
-                _count += length;
-            }
+            return _buffer.Read(buffer.AsSpan(offset, count - count % WaveFormat.BlockAlign));
         }
     }
 }

@@ -4,12 +4,14 @@ using System;
 namespace CSCore.Utils
 {
     /// <summary>
-    /// Turns bytes of 32-bit float or 8/16/24/32-bit integer PCM into float samples.
+    /// Turns bytes of 32-bit float or 8/16/24/32-bit integer PCM into float samples, through
+    /// NAudio's converter for the format.
     /// </summary>
-    internal class WaveToSampleSource : ISampleSource
+    internal class WaveToSampleSource : ISampleSource, NAudio.Wave.IWaveProvider
     {
         private readonly IWaveSource _source;
-        private readonly int _bytesPerSample;
+        private readonly NAudio.Wave.WaveFormat _sourceFormat;
+        private readonly NAudio.Wave.ISampleProvider _samples;
         private byte[] _bytes = new byte[0];
 
         public WaveToSampleSource(IWaveSource source)
@@ -18,39 +20,30 @@ namespace CSCore.Utils
             if (format.IsFloat ? format.BitsPerSample != 32 : !IsPcmSize(format.BitsPerSample))
                 throw new NotSupportedException("Unsupported sample format: " + format.BitsPerSample + " bits");
             _source = source;
-            _bytesPerSample = format.BitsPerSample / 8;
+            _sourceFormat = format.ToNAudio();
+            _samples = NAudio.Wave.WaveExtensionMethods.ToSampleProvider(this);
             WaveFormat = new WaveFormat(format.SampleRate, 32, format.Channels, true);
         }
 
         public WaveFormat WaveFormat { get; }
 
+        NAudio.Wave.WaveFormat NAudio.Wave.IWaveProvider.WaveFormat => _sourceFormat;
+
         public int Read(float[] buffer, int offset, int count)
         {
-            int needed = count * _bytesPerSample;
-            if (_bytes.Length < needed)
-                _bytes = new byte[needed];
-
-            int samples = _source.Read(_bytes, 0, needed) / _bytesPerSample;
-            for (int i = 0; i < samples; i++)
-                buffer[offset + i] = ToSample(_bytes, i * _bytesPerSample);
-            return samples;
+            return _samples.Read(buffer.AsSpan(offset, count));
         }
 
-        private float ToSample(byte[] bytes, int index)
+        /// <summary>
+        /// The source's bytes, as NAudio's converter asks for them.
+        /// </summary>
+        int NAudio.Wave.IWaveProvider.Read(Span<byte> buffer)
         {
-            if (_source.WaveFormat.IsFloat)
-                return BitConverter.ToSingle(bytes, index);
-            switch (_bytesPerSample)
-            {
-                case 1:
-                    return (bytes[index] - 128) / 128f;
-                case 2:
-                    return BitConverter.ToInt16(bytes, index) / 32768f;
-                case 3:
-                    return (bytes[index] | bytes[index + 1] << 8 | (sbyte) bytes[index + 2] << 16) / 8388608f;
-                default:
-                    return BitConverter.ToInt32(bytes, index) / 2147483648f;
-            }
+            if (_bytes.Length < buffer.Length)
+                _bytes = new byte[buffer.Length];
+            int read = _source.Read(_bytes, 0, buffer.Length);
+            _bytes.AsSpan(0, read).CopyTo(buffer);
+            return read;
         }
 
         internal static bool IsPcmSize(int bits)
