@@ -31,17 +31,18 @@ namespace AudioTest
         /// </summary>
         public Color GetColor(float perc)
         {
-            if (_colors.Length > 1)
+            if (Colors.Length > 1)
             {
-                // With 3 colours and perc 0.75: index = ToInt32(1.0) = 1, blend = (0.75 % 0.5) × 2
-                // = 0.5, giving the midpoint of colours 1 and 2.
-                var index = System.Convert.ToInt32((_colors.Length - 1) * perc - 0.5f);
-                var posibility = (perc % (1f / (_colors.Length - 1))) * (_colors.Length - 1);
-                // This clamp keeps index + 1 inside the array.
+                // With 3 colours and perc 0.75: index = (int) 1.5 = 1, blend = 1.5 - 1 = 0.5,
+                // giving the midpoint of colours 1 and 2.
+                var index = (int) ((_colors.Length - 1) * perc);
+                // This clamp keeps index + 1 inside the array; perc 1 then blends fully into the
+                // last colour.
                 if (index + 1 >= Colors.Length)
                 {
                     index = Colors.Length - 2;
                 }
+                var posibility = (_colors.Length - 1) * perc - index;
                 byte[] values =
                 {
                     (byte) (_colors[index + 1].R*posibility + _colors[index].R*(1 - posibility)),

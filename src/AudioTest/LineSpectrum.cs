@@ -105,7 +105,7 @@ namespace AudioTest
             //pass the fft data to the spectrum result processor
             if (SpectrumProvider.GetFftData(fftBuffer, this))
             {
-                return CreateSpectrumLineInternal(fftBuffer, size);
+                return CreateSpectrumLineInternal(fftBuffer, size, brush);
             }
 
             return new List<Border>();
@@ -124,16 +124,17 @@ namespace AudioTest
             return CreateSpectrumLine(size, brush, background, highQuality);
         }
 
-        private List<Border> CreateSpectrumLineInternal(float[] fftBuffer, Size size)
+        private List<Border> CreateSpectrumLineInternal(float[] fftBuffer, Size size, Brush brush)
         {
             var height = size.Height;
 
             var spectrumPoints = CalculateSpectrumPoints(height, fftBuffer);
 
-            // The bars are created and positioned only once. Later changes to size, BarCount or
-            // BarSpacing do not rebuild or move them.
-            if (rectangles == null)
+            // The bars are created and positioned once, and again when BarCount changes the number
+            // of points. Later changes to size or BarSpacing alone do not rebuild or move them.
+            if (rectangles == null || rectangles.Count != spectrumPoints.Length)
             {
+                rectangles?.ForEach(CanvasElement.Children.Remove);
                 rectangles = new List<Border>();
                 foreach (var p in spectrumPoints)
                 {
@@ -161,6 +162,7 @@ namespace AudioTest
                 // Bar height is drawn as the bottom border thickness, so each Border's Height
                 // stays at the full canvas height.
                 rectangles[i].BorderThickness = new Thickness(0, 0, 0, spectrumPointData.Value);
+                rectangles[i].BorderBrush = brush;
             }
 
             return rectangles;

@@ -117,6 +117,12 @@ namespace TorviLor.Tests
 
             await _service.DownloadUpdate(new UpdateInfo { FileName = "missing.cmd" }, (total, received) => { }, (status, path) => result = (status, path));
             Assert.False(result.Status);
+
+            // the firmware download reports the same missing file and writes nothing
+            var firmware = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() =>
+                TorviLor.Dfu.FrimwareDownloadUtils.DownloadAsyncFile(_config.GetString(Constants.CONFIG_TAG, Constants.KeyUpdateServerUrl) + "missing.zip", firmware));
+            Assert.False(File.Exists(firmware));
         }
 
         [Fact]

@@ -232,14 +232,16 @@ namespace TorviLor.Audio
             timer.Elapsed += (sender, args) =>
             {
                 // Skips a tick while the previous GenerateFeedback is still running, so calls do
-                // not pile up.
-                if (isRuninng)
+                // not pile up, and a late tick after Stop, which waits for a running one.
+                if (System.Threading.Interlocked.Exchange(ref isRuninng, true))
                 {
                     return;
                 }
 
-                isRuninng = true;
-                GenerateFeedback();
+                if (timer.Enabled)
+                {
+                    GenerateFeedback();
+                }
                 isRuninng = false;
             };
         }
@@ -257,7 +259,6 @@ namespace TorviLor.Audio
                 if (deviceWatcher.SelectedDevice == null)
                 {
                     _soundIn = new WasapiLoopbackCapture();
-                    deviceWatcher.SelectedDevice = _soundIn.Device;
                 }
                 else
                 {
@@ -276,6 +277,10 @@ namespace TorviLor.Audio
                 // Must come before Device and the wave format are read and before wrapping in
                 // SoundInSource.
                 _soundIn.Initialize();
+                if (deviceWatcher.SelectedDevice == null)
+                {
+                    deviceWatcher.SelectedDevice = _soundIn.Device;
+                }
                 CaptureDevice = _soundIn.Device.FriendlyName;
                 OnPropertyChanged("Capture");
 
@@ -472,13 +477,16 @@ namespace TorviLor.Audio
         {
             try
             {
-                // The timer stops first so no tick uses generators that are being disposed.
+                // The timer stops first and a running tick is waited for, so no tick uses generators
+                // that are being disposed.
                 timer.Stop();
+                System.Threading.SpinWait.SpinUntil(() => !isRuninng);
                 _leftFeedbackGeneratorSpectrum?.Dispose();
                 _leftFeedbackGeneratorSpectrum = null;
                 _rightFeedbackGeneratorSpectrum?.Dispose();
                 _rightFeedbackGeneratorSpectrum = null;
                 _soundIn?.Stop();
+                _soundIn?.Dispose();
                 CaptureDevice = "Stopped";
                 OnPropertyChanged("Stop");
                 _soundIn = null;

@@ -26,7 +26,8 @@ namespace TorviLor.Dfu
 		{
 			using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, requestUri))
 			{
-				using (Stream contentStream = await (await httpClient.SendAsync(request)).Content.ReadAsStreamAsync())
+				using (HttpResponseMessage response = await httpClient.SendAsync(request))
+				using (Stream contentStream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
 				using (Stream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
 					await contentStream.CopyToAsync(stream);
 			}

@@ -62,8 +62,9 @@ namespace TorviLor.Helpers {
 
         public void Execute(object parameter) {
             if (_awaitExecute != null) {
-                // The returned task is not awaited, so its exceptions are not observed here.
-                _awaitExecute();
+                // Awaited, so a fault is rethrown on the window's thread instead of being lost.
+                async void Await() => await _awaitExecute();
+                Await();
             } else {
                 _execute(parameter);
             }

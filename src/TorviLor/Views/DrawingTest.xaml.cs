@@ -83,6 +83,10 @@ namespace TorviLor.Views {
             };
 
             galasTimer.Start ();
+            // Stopped while the control is out of view (another tab, or the window closed), so it
+            // does not keep the control alive; started again when it comes back.
+            Unloaded += delegate { galasTimer.Stop (); };
+            Loaded += delegate { galasTimer.Start (); };
 
             for (int row = 0; row < 5; row++) {
                 for (int column = 0; column < 4; column++) {

@@ -124,6 +124,7 @@ namespace TorviLor.WebSocket
                 try
                 {
                     mode = (FeedbackMode) msg[0];
+                    if (!Enum.IsDefined(mode)) throw new HapticException("undefined mode");
                 }
                 catch (Exception)
                 {
@@ -134,6 +135,7 @@ namespace TorviLor.WebSocket
                 try
                 {
                     pos = (PositionType) msg[1];
+                    if (!Enum.IsDefined(pos)) throw new HapticException("undefined position");
 
                 }
                 catch (Exception)

@@ -65,6 +65,7 @@ namespace TorviLor.WebSocket
         protected override void OnClose(CloseEventArgs e)
         {
             _isConnected = false;
+            _timer?.Dispose();
 
             if (DesignerIds.Contains(this.ID))
             {

@@ -127,6 +127,7 @@ namespace TorviLor.Windows
         private void OnClosed(object sender, EventArgs eventArgs)
         {
             GaUtilities.TrackEvent("Close");
+            _trayIcon?.Dispose();
             // AppCtx is disposed before the settings window closes, so Setting must not use AppCtx
             // services while it is closing.
             AppCtx.Dispose();

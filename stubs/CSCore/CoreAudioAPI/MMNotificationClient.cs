@@ -6,8 +6,10 @@ namespace CSCore.CoreAudioAPI
     /// <summary>
     /// Raises the system's endpoint change notices, on the audio service's thread.
     /// </summary>
-    public class MMNotificationClient
+    public class MMNotificationClient : IDisposable
     {
+        private readonly NAudio.CoreAudioApi.MMDeviceNotificationClient _client;
+
         public event EventHandler<DeviceNotificationEventArgs> DeviceAdded;
         public event EventHandler<DeviceNotificationEventArgs> DeviceRemoved;
         public event EventHandler<DeviceNotificationEventArgs> DevicePropertyChanged;
@@ -15,12 +17,20 @@ namespace CSCore.CoreAudioAPI
 
         public MMNotificationClient(MMDeviceEnumerator enumerator)
         {
-            var client = enumerator.Enumerator.CreateNotificationClient(false);
-            client.DeviceAdded += (s, e) => DeviceAdded?.Invoke(this, new DeviceNotificationEventArgs(enumerator, e.DeviceId));
-            client.DeviceRemoved += (s, e) => DeviceRemoved?.Invoke(this, new DeviceNotificationEventArgs(enumerator, e.DeviceId));
-            client.PropertyValueChanged += (s, e) => DevicePropertyChanged?.Invoke(this, new DeviceNotificationEventArgs(enumerator, e.DeviceId));
-            client.DefaultDeviceChanged += (s, e) =>
+            _client = enumerator.Enumerator.CreateNotificationClient(false);
+            _client.DeviceAdded += (s, e) => DeviceAdded?.Invoke(this, new DeviceNotificationEventArgs(enumerator, e.DeviceId));
+            _client.DeviceRemoved += (s, e) => DeviceRemoved?.Invoke(this, new DeviceNotificationEventArgs(enumerator, e.DeviceId));
+            _client.PropertyValueChanged += (s, e) => DevicePropertyChanged?.Invoke(this, new DeviceNotificationEventArgs(enumerator, e.DeviceId));
+            _client.DefaultDeviceChanged += (s, e) =>
                 DefaultDeviceChanged?.Invoke(this, new DefaultDeviceChangedEventArgs(enumerator, e.DeviceId, (DataFlow) e.Flow));
+        }
+
+        /// <summary>
+        /// Ends the notices.
+        /// </summary>
+        public void Dispose()
+        {
+            _client.Dispose();
         }
     }
 

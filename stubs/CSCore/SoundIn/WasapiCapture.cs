@@ -8,7 +8,7 @@ namespace CSCore.SoundIn
     /// Records an input endpoint through NAudio's WASAPI capture. Set Device (the default input
     /// when unset), then Initialize, then Start.
     /// </summary>
-    public class WasapiCapture
+    public class WasapiCapture : IDisposable
     {
         private readonly bool _eventSync;
         private readonly AudioClientShareMode _shareMode;
@@ -60,6 +60,14 @@ namespace CSCore.SoundIn
         public void Stop()
         {
             _capture?.StopRecording();
+        }
+
+        /// <summary>
+        /// Releases NAudio's capture and its audio client.
+        /// </summary>
+        public void Dispose()
+        {
+            _capture?.Dispose();
         }
 
         protected virtual MMDevice DefaultDevice()

@@ -133,6 +133,7 @@ namespace TorviLor.Audio.Utils
         {
             try
             {
+                _notificationClient.Dispose();
                 if (!_deviceEnumerator.IsDisposed)
                 {
                     _deviceEnumerator.Dispose();
