@@ -232,7 +232,7 @@ namespace TorviLor.Audio
             timer.Elapsed += (sender, args) =>
             {
                 // Skips a tick while the previous GenerateFeedback is still running, so calls do
-                // not pile up, and a late tick after Stop, which waits for a running one.
+                // not pile up, and a tick that arrives after Stop (Stop waits for a running one).
                 if (System.Threading.Interlocked.Exchange(ref isRuninng, true))
                 {
                     return;

@@ -82,11 +82,10 @@ namespace TorviLor.Views {
                 }
             };
 
-            galasTimer.Start ();
-            // Stopped while the control is out of view (another tab, or the window closed), so it
-            // does not keep the control alive; started again when it comes back.
-            Unloaded += delegate { galasTimer.Stop (); };
+            // Runs only while the control is in view: a tab that is never opened, another tab or
+            // a closed window leaves it stopped, so it does not keep the control alive.
             Loaded += delegate { galasTimer.Start (); };
+            Unloaded += delegate { galasTimer.Stop (); };
 
             for (int row = 0; row < 5; row++) {
                 for (int column = 0; column < 4; column++) {
