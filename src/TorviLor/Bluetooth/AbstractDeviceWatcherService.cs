@@ -128,9 +128,9 @@ namespace TorviLor.Bluetooth
                 {
                     // The count is cached as a string, so anything else stored under this key
                     // reads as null and triggers a recount.
-                    var x = _cache[KEY_CONNECTED_COUNT] as string;
+                    var cached = _cache[KEY_CONNECTED_COUNT] as string;
                     int ret = 0;
-                    if (x == null)
+                    if (cached == null)
                     {
 
                         ret = TactosyDevices.Count((TactosyDevice device) =>
@@ -145,7 +145,7 @@ namespace TorviLor.Bluetooth
 
                     // A cached value that does not parse throws here and is caught below,
                     // returning zero rather than recounting.
-                    ret = int.Parse(x);
+                    ret = int.Parse(cached);
                     return ret;
                 }
                 catch (Exception e)
@@ -164,8 +164,8 @@ namespace TorviLor.Bluetooth
                 try
                 {
 
-                    List<PositionType> x = _cache[KEY_CONNECTED_POSITION] as List<PositionType>;
-                    if (x == null)
+                    List<PositionType> cached = _cache[KEY_CONNECTED_POSITION] as List<PositionType>;
+                    if (cached == null)
                     {
                         HashSet<PositionType> set = new HashSet<PositionType>();
                         // Iterating a snapshot avoids the enumeration exception if the collection
@@ -183,7 +183,7 @@ namespace TorviLor.Bluetooth
                     }
                     // The cached list instance itself is returned, so a caller that changes it
                     // changes what other callers see until the entry expires.
-                    return x;
+                    return cached;
                 }
                 catch (Exception e)
                 {

@@ -111,7 +111,7 @@ namespace TorviLor.Http
 
             if (uriPath.Equals("/v1/api/pair"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
 
                 if (device != null && !device.Paired)
                 {
@@ -131,7 +131,7 @@ namespace TorviLor.Http
 
             if (uriPath.Equals("/v1/api/unpair"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
 
                 if (device != null && device.Paired)
                 {
@@ -164,7 +164,7 @@ namespace TorviLor.Http
 
             if (uriPath.Equals("/v1/api/ping"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && device.Connected == ConnectStatus.Connected)
                 {
                     Task.Run(async () => { await device.Ping(2000); });
@@ -181,7 +181,7 @@ namespace TorviLor.Http
 
             if (uriPath.Equals("/v1/api/enable"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && device.Paired)
                 {
                     device.SetEnable(true);
@@ -198,7 +198,7 @@ namespace TorviLor.Http
 
             if (uriPath.Equals("/v1/api/disable"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && device.Paired)
                 {
                     device.SetEnable(false);
@@ -236,7 +236,7 @@ namespace TorviLor.Http
 
             if (uriPath.Equals("/v1/api/position"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
 
                 if (device != null && device.Paired && device.DeviceType.CandidatePositions.Count > 1)
                 {
@@ -279,7 +279,7 @@ namespace TorviLor.Http
         }
 
 
-        TactosyDevice GetIdFromRequestParam(HttpListenerRequest req)
+        TactosyDevice GetDeviceFromRequestParam(HttpListenerRequest req)
         {
             try
             {

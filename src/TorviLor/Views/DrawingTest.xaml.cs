@@ -67,13 +67,13 @@ namespace TorviLor.Views {
 
             // Every 3 s, checks whether 6 s have passed since the last dot change; if so the dot
             // grid is reset, so a held pattern lasts at most about 9 s.
-            var galasTimer = new System.Timers.Timer {
+            var dotResetTimer = new System.Timers.Timer {
                 Interval = 3000
             };
 
             long refreshTimeMillis = CommonUtils.GetCurrentMillis ();
             // Runs on a thread-pool thread, so canvas changes must go through the UI thread.
-            galasTimer.Elapsed += delegate {
+            dotResetTimer.Elapsed += delegate {
                 var now = CommonUtils.GetCurrentMillis ();
                 if (now - refreshTimeMillis > 6000) {
                     refreshTimeMillis = now;
@@ -84,8 +84,8 @@ namespace TorviLor.Views {
 
             // Runs only while the control is in view: a tab that is never opened, another tab or
             // a closed window leaves it stopped, so it does not keep the control alive.
-            Loaded += delegate { galasTimer.Start (); };
-            Unloaded += delegate { galasTimer.Stop (); };
+            Loaded += delegate { dotResetTimer.Start (); };
+            Unloaded += delegate { dotResetTimer.Stop (); };
 
             for (int row = 0; row < 5; row++) {
                 for (int column = 0; column < 4; column++) {
@@ -220,7 +220,7 @@ namespace TorviLor.Views {
             private readonly Slider _power;
             public byte Value { get; private set; }
 
-            private SolidColorBrush bodrderBrush = new SolidColorBrush (Color.FromRgb (74, 74, 74));
+            private SolidColorBrush borderBrush = new SolidColorBrush (Color.FromRgb (74, 74, 74));
             private SolidColorBrush ColorOff = new SolidColorBrush (Color.FromArgb (100, 255, 255, 255));
 
             public Motor (int row, int column, Slider power) {
@@ -235,7 +235,7 @@ namespace TorviLor.Views {
                 Ellipse.Width = size;
                 Ellipse.Height = size;
                 Ellipse.Fill = ColorOff;
-                Ellipse.Stroke = bodrderBrush;
+                Ellipse.Stroke = borderBrush;
                 // 30 px circles with 30 px gaps, shifted 30 px in; column 3 sits at left 210.
                 Canvas.SetLeft (Ellipse, column * size + column * 30 + size);
                 Canvas.SetTop (Ellipse, offset + row * size + row * 30);

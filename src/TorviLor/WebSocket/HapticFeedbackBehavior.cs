@@ -40,7 +40,7 @@ namespace TorviLor.WebSocket
         protected override void OnOpen()
         {
             _isConnected = true;
-            _hapticFeedbackPlayer.FeedbackChanged += TactosyManagerOnFeedbackChanged;
+            _hapticFeedbackPlayer.FeedbackChanged += HapticFeedbackPlayerOnFeedbackChanged;
             lastRequestTime = Utilities.GetCurrentMillis();
 
             _timer = new Timer();
@@ -73,7 +73,7 @@ namespace TorviLor.WebSocket
             }
 
             _logger.Warn("OnClose(" + this.ID + "). " + e.Reason);
-            _hapticFeedbackPlayer.FeedbackChanged -= TactosyManagerOnFeedbackChanged;
+            _hapticFeedbackPlayer.FeedbackChanged -= HapticFeedbackPlayerOnFeedbackChanged;
             base.OnClose(e);
         }
 
@@ -81,7 +81,7 @@ namespace TorviLor.WebSocket
         {
             string data = e.Data;
             // This timestamp drives both the idle close and the 5 s push cutoff in
-            // TactosyManagerOnFeedbackChanged.
+            // HapticFeedbackPlayerOnFeedbackChanged.
             lastRequestTime = Utilities.GetCurrentMillis();
             try
             {
@@ -98,7 +98,7 @@ namespace TorviLor.WebSocket
             base.OnMessage(e);
         }
 
-        private void TactosyManagerOnFeedbackChanged(PositionType pos, byte[] bytes)
+        private void HapticFeedbackPlayerOnFeedbackChanged(PositionType pos, byte[] bytes)
         {
             if (!_isConnected)
                 return;

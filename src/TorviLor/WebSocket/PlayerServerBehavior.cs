@@ -210,16 +210,16 @@ namespace TorviLor.WebSocket
 
                                         if (parameters.ContainsKey("scaleOption"))
                                         {
-                                            string rotStr = parameters["scaleOption"] as string;
+                                            string scaleStr = parameters["scaleOption"] as string;
 
                                             var jToken = parameters["scaleOption"] as JToken;
                                             if (jToken != null)
                                             {
                                                 scaleOption = jToken.ToObject<ScaleOption>();
                                             }
-                                            else if (rotStr != null)
+                                            else if (scaleStr != null)
                                             {
-                                                scaleOption = JsonConvert.DeserializeObject<ScaleOption>(rotStr);
+                                                scaleOption = JsonConvert.DeserializeObject<ScaleOption>(scaleStr);
                                             }
                                             
                                         }
@@ -283,11 +283,11 @@ namespace TorviLor.WebSocket
             _isSending = true;
 
             var registeredKeys = new List<string>();
-            foreach (var response1 in response.RegisteredKeys)
+            foreach (var key in response.RegisteredKeys)
             {
                 // Replace removes the session ID wherever it occurs, so keys of other sessions are
                 // listed too, still carrying their own prefix.
-                var id = response1.Replace(this.ID, "");
+                var id = key.Replace(this.ID, "");
                 registeredKeys.Add(id);
             }
 
@@ -295,9 +295,9 @@ namespace TorviLor.WebSocket
             // below works.
             registeredKeys.Sort();
             var activeKeys = new List<string>();
-            foreach (var response1 in response.ActiveKeys)
+            foreach (var key in response.ActiveKeys)
             {
-                var id = response1.Replace(this.ID, "");
+                var id = key.Replace(this.ID, "");
                 activeKeys.Add(id);
             }
 
@@ -314,10 +314,10 @@ namespace TorviLor.WebSocket
                 ConnectedPositions = watcher.ConnectedPositions
             };
 
-            var converter = new JsonSerializerSettings();
+            var settings = new JsonSerializerSettings();
             // Enums are serialized by name, not by number.
-            converter.Converters.Add(new StringEnumConverter());
-            var s = JsonConvert.SerializeObject(res, converter);
+            settings.Converters.Add(new StringEnumConverter());
+            var s = JsonConvert.SerializeObject(res, settings);
             
             if (prevSentMsg.Equals(s))
             {

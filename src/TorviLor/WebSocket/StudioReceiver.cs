@@ -22,7 +22,7 @@ namespace TorviLor.WebSocket
 
         public int ActiveSessionCount { get; private set;  }
 
-        public void RaiseMyEvent()
+        public void RaiseClientConnectionChanged()
         {
             ClientConnectionChanged?.Invoke();
         }
@@ -109,7 +109,7 @@ namespace TorviLor.WebSocket
             try
             {
                 ActiveSessionCount = _webSocketServer.WebSocketServices["/v2/feedbacks"].Sessions.ActiveIDs.Count();
-                RaiseMyEvent();
+                RaiseClientConnectionChanged();
             }
             catch (Exception e)
             {

@@ -204,7 +204,7 @@ namespace TorviLor.Windows
             WindowState = WindowState.Minimized;
         }
 
-        private void OnMouseMove(object sender, MouseButtonEventArgs e)
+        private void HeaderMouseDown(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -212,7 +212,7 @@ namespace TorviLor.Windows
             }
             catch (Exception exception)
             {
-                _logger.Error("OnMouseMove() " + exception.Message , exception);
+                _logger.Error("HeaderMouseDown() " + exception.Message , exception);
             }
         }
 
