@@ -47,9 +47,9 @@ namespace AudioTest
             }
         }
 
-        private int GetFrequencyToIndex(int freqeuncy)
+        private int GetFrequencyToIndex(int frequency)
         {
-            return SpectrumProvider.GetFftBandIndex(freqeuncy);
+            return SpectrumProvider.GetFftBandIndex(frequency);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace AudioTest
         /// </summary>
         public bool CheckBeat()
         {
-            bool isVibate = false;
+            bool isVibrate = false;
             var player = AppCtx.Get<AudioToHapticPlayer>();
             var settings = player.Configs.Config.Settings;
             var status = new Status();
@@ -177,7 +177,7 @@ namespace AudioTest
 
                                     if (newPoints.Count > 0)
                                     {
-                                        isVibate = true;
+                                        isVibrate = true;
                                         haptic.Submit(key, position, newPoints, 40);
                                     }
                                     else
@@ -211,7 +211,7 @@ namespace AudioTest
                                     if (newPoints.Count > 0)
                                     {
                                         haptic.Submit(key, position, newPoints, 40);
-                                        isVibate = true;
+                                        isVibrate = true;
                                     }
                                     else
                                     {
@@ -285,7 +285,7 @@ namespace AudioTest
                 Changed?.Invoke(status);
             }
 
-            return isVibate;
+            return isVibrate;
         }
 
         /// <summary>

@@ -42,12 +42,12 @@ namespace AudioTest
                 {
                     index = Colors.Length - 2;
                 }
-                var posibility = (_colors.Length - 1) * perc - index;
+                var blend = (_colors.Length - 1) * perc - index;
                 byte[] values =
                 {
-                    (byte) (_colors[index + 1].R*posibility + _colors[index].R*(1 - posibility)),
-                    (byte) (_colors[index + 1].G*posibility + _colors[index].G*(1 - posibility)),
-                    (byte) (_colors[index + 1].B*posibility + _colors[index].B*(1 - posibility))
+                    (byte) (_colors[index + 1].R*blend + _colors[index].R*(1 - blend)),
+                    (byte) (_colors[index + 1].G*blend + _colors[index].G*(1 - blend)),
+                    (byte) (_colors[index + 1].B*blend + _colors[index].B*(1 - blend))
                 };
                 // Alpha is always 255.
                 return Color.FromArgb(255, values[0], values[1], values[2]);

@@ -97,7 +97,7 @@ namespace AudioTest
         {
             // Returns null for an empty size, whereas the Color overload returns an empty list in
             // that case.
-            if (!UpdateFrequencyMappingIfNessesary(size))
+            if (!UpdateFrequencyMappingIfNecessary(size))
                 return null;
 
             float[] fftBuffer = new float[(int)FftSize];
@@ -116,7 +116,7 @@ namespace AudioTest
             // CanvasElement must be set before this call.
             var size = new Size(CanvasElement.ActualWidth, CanvasElement.ActualHeight);
 
-            if (!UpdateFrequencyMappingIfNessesary(size))
+            if (!UpdateFrequencyMappingIfNecessary(size))
                 return new List<Border>();
 
             var brush = new SolidColorBrush(color1);
@@ -177,7 +177,7 @@ namespace AudioTest
             base.UpdateFrequencyMapping();
         }
 
-        private bool UpdateFrequencyMappingIfNessesary(Size newSize)
+        private bool UpdateFrequencyMappingIfNecessary(Size newSize)
         {
             if (newSize != CurrentSize)
             {

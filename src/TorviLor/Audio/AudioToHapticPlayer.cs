@@ -47,7 +47,7 @@ namespace TorviLor.Audio
         string CAPTURING_MODE_INDEX = "CAPTURING_MODE_INDEX";
         string IS_SOUND_COUPLING = "IS_SOUND_COUPLING";
 
-        private bool isRuninng = false;
+        private bool isRunning = false;
         
         private bool _isEnable;
         public bool IsAudioOn { get; set; }
@@ -233,7 +233,7 @@ namespace TorviLor.Audio
             {
                 // Skips a tick while the previous GenerateFeedback is still running, so calls do
                 // not pile up, and a tick that arrives after Stop (Stop waits for a running one).
-                if (System.Threading.Interlocked.Exchange(ref isRuninng, true))
+                if (System.Threading.Interlocked.Exchange(ref isRunning, true))
                 {
                     return;
                 }
@@ -242,7 +242,7 @@ namespace TorviLor.Audio
                 {
                     GenerateFeedback();
                 }
-                isRuninng = false;
+                isRunning = false;
             };
         }
 
@@ -480,7 +480,7 @@ namespace TorviLor.Audio
                 // The timer stops first and a running tick is waited for, so no tick uses generators
                 // that are being disposed.
                 timer.Stop();
-                System.Threading.SpinWait.SpinUntil(() => !isRuninng);
+                System.Threading.SpinWait.SpinUntil(() => !isRunning);
                 _leftFeedbackGeneratorSpectrum?.Dispose();
                 _leftFeedbackGeneratorSpectrum = null;
                 _rightFeedbackGeneratorSpectrum?.Dispose();

@@ -21,7 +21,7 @@ namespace TorviLor.Dfu
 
         public static readonly byte[] OpCodeSelectObject = {0x06, 0x00};
 
-        public static readonly byte[] OpCodeCalulateChecksum = {0x03};
+        public static readonly byte[] OpCodeCalculateChecksum = {0x03};
 
         public static readonly byte[] OpCodeExecute = {0x04};
     }
