@@ -133,10 +133,7 @@ namespace TorviLor.Bluetooth
                     if (cached == null)
                     {
 
-                        ret = TactosyDevices.Count((TactosyDevice device) =>
-                        {
-                            return (device.Connected == ConnectStatus.Connected);
-                        });
+                        ret = TactosyDevices.Count(device => device.Connected == ConnectStatus.Connected);
 
                         _cache.Set(KEY_CONNECTED_COUNT, ret.ToString(), CachePolicy);
 

@@ -19,8 +19,7 @@ namespace TorviLor.Designer
             // 프로젝트내 각각의 트랙을 순회합니다.
             foreach (var track in newProject.Tracks)
             {
-                var temp = track.Effects;
-                if (temp != null)
+                if (track.Effects != null)
                 {
                     foreach (var effect in track.Effects)
                     {
@@ -83,7 +82,7 @@ namespace TorviLor.Designer
         /// </summary>
         public static Dictionary<PositionType, PathPoint> ConvertWithOption(PositionType pos, PathPoint point, RotationOption option)
         {
-            var y = (float)(point.Y - option.OffsetY);
+            var y = point.Y - option.OffsetY;
 
             if (y < 0 || y > 1)
             {
@@ -103,7 +102,7 @@ namespace TorviLor.Designer
                     {
                         float x = backwardPair.Value.Item1;
                         double intensity = (backwardPair.Value.Item2 * point.Intensity);
-                        result[backwardPair.Key] = new PathPoint(x, (float)y, (int)Math.Round(intensity), 3);
+                        result[backwardPair.Key] = new PathPoint(x, y, (int)Math.Round(intensity), 3);
                     }
 
                     break;
@@ -118,7 +117,7 @@ namespace TorviLor.Designer
                     {
                         float x = backwardPair.Value.Item1;
                         double intensity = (backwardPair.Value.Item2 * point.Intensity);
-                        result[backwardPair.Key] = new PathPoint(x, (float)y, (int)Math.Round(intensity), 3);
+                        result[backwardPair.Key] = new PathPoint(x, y, (int)Math.Round(intensity), 3);
                     }
 
                     break;

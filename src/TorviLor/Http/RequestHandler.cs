@@ -89,7 +89,7 @@ namespace TorviLor.Http
             res.ContentType = "application/json";
             var uriPath = req.Url.AbsolutePath;
 
-            if (req.Url.AbsolutePath.Equals("/v1/api/devices/scanned"))
+            if (uriPath.Equals("/v1/api/devices/scanned"))
             {
                 var devices = _deviceWatcherService.GetDevices().Where(device => !device.Paired);
                 RenderDevices(new List<TactosyDevice>(devices), res);

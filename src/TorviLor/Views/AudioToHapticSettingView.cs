@@ -25,7 +25,7 @@ namespace TorviLor.Views
             modes.Add("Voice Mute");
             CapturingMode.ItemsSource = modes;
             // The list order has to match CapturingModeIndex: 0 Stereo, 1 Mono, 2 Voice Mute.
-            CapturingMode.SelectedIndex = (int) _audioToHapticPlayer.CapturingModeIndex;
+            CapturingMode.SelectedIndex = _audioToHapticPlayer.CapturingModeIndex;
 
             // Setting these selections in the constructor can fire the SelectionChanged handlers
             // before DataContext is assigned.

@@ -86,10 +86,9 @@ namespace TorviLor.WebSocket
             try
             {
                 // A malformed payload throws here and is only logged; the session stays open.
-                var haptics = JsonConvert.DeserializeObject<Frame>(data);
-            
-                var service = AppCtx.Get<HapticFeedbackPlayer>();
-                service.QueueFeedback(haptics, this.ID);
+                var frame = JsonConvert.DeserializeObject<Frame>(data);
+
+                _hapticFeedbackPlayer.QueueFeedback(frame, this.ID);
             }
             catch (Exception ex)
             {

@@ -49,7 +49,7 @@ namespace TorviLor.WebSocket
             // With KeepClean off the server does not sweep inactive sessions; the behaviors' own
             // idle timers do that.
             httpsv.KeepClean = false;
-            httpsv?.Start();
+            httpsv.Start();
             if (httpsv.IsListening) {
                 // This is an ordinary startup message, logged at error level.
                 _logger.Error(string.Format("Listening on port {0}, and providing WebSocket services:", httpsv.Port));

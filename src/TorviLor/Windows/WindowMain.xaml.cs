@@ -35,9 +35,7 @@ namespace TorviLor.Windows
 
         public WindowMain()
         {
-            ResizeMode = ResizeMode.NoResize;
-            // Only the second assignment takes effect, so the window can be minimized but not
-            // resized.
+            // The window can be minimized but not resized.
             ResizeMode = ResizeMode.CanMinimize;
 
             InitializeComponent();
@@ -221,9 +219,9 @@ namespace TorviLor.Windows
             var deviceWatcherService = AppCtx.Get<DeviceWatcherService>();
             // Only connected devices are pinged, with 2000 passed to each Ping. The pings run at
             // the same time, and the method awaits all of them.
-            var list = deviceWatcherService.GetDevices().Where((device => device.Connected == ConnectStatus.Connected))
-                .Select((device => (Task) device.Ping(2000))).ToList();
-            await Task.WhenAll(list.ToArray());
+            var list = deviceWatcherService.GetDevices().Where(device => device.Connected == ConnectStatus.Connected)
+                .Select(device => device.Ping(2000)).ToList();
+            await Task.WhenAll(list);
         }
 
         private void SettingClicked(object sender, RoutedEventArgs e)

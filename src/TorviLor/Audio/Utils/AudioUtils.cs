@@ -21,8 +21,7 @@ namespace TorviLor.Audio.Utils
                     {
                         if (audioEndpointVolume.IsMuted)
                             return 0;
-                        var master = audioEndpointVolume.MasterVolumeLevelScalar;
-                        return master;
+                        return audioEndpointVolume.MasterVolumeLevelScalar;
                     }
                 }
                 catch (System.Exception e)
