@@ -40,10 +40,10 @@ namespace TorviLor.ViewModel {
             RaisePropertyChanged ("IsFootOn");
         }
 
-        private void Toggle (object s) {
+        private void Toggle (object positionName) {
             // Each case flips the flag, saves it, then notifies bindings, so the stored value and
             // the UI stay aligned.
-            switch (s as string) {
+            switch (positionName as string) {
                 case "Head":
                     IsHeadOn = !IsHeadOn;
                     _configHelper.SetBoolean (Constants.CONFIG_TAG, Constants.KeyIsHeadOn, IsHeadOn);
