@@ -114,7 +114,6 @@ namespace TorviLor.WebSocket
 
             try
             {
-                if (msg.Length != ByteLength) throw new HapticException("Illegal argument size");
                 // Frame layout: byte 0 is the feedback mode, byte 1 is the position, and the
                 // pattern values start at offset 2.
                 var data = CommonUtils.SubArray(msg, 2, 20);
